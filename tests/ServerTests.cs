@@ -34,7 +34,17 @@ namespace CommonsLib.Tests
             return db;
         }
 
-        protected string Insert(DBAccess db, string name, int qty)
+        /// <summary>Rows a (qty 1), b (qty 2) and c (qty 1).</summary>
+        protected DBAccess NewTableWithThreeRows()
+        {
+            DBAccess db = NewTable();
+            Insert(db, "a", 1);
+            Insert(db, "b", 2);
+            Insert(db, "c", 1);
+            return db;
+        }
+
+        private string Insert(DBAccess db, string name, int qty)
         {
             KeyValuePair<string, IDataParameter[]> kv = db.CreateParamSql(Fields, Table, new object[] { null, name, qty, 1.25m }, DBAccess.LogStatus_Add, "recid", null);
             return db.GetValue(kv.Key, kv.Value);
@@ -70,10 +80,7 @@ namespace CommonsLib.Tests
         [Fact]
         public void TableReadsReturnOnlyTheMatchingRows()
         {
-            using DBAccess db = NewTable();
-            Insert(db, "a", 1);
-            Insert(db, "b", 2);
-            Insert(db, "c", 1);
+            using DBAccess db = NewTableWithThreeRows();
             Dictionary<string, object> cond = new Dictionary<string, object> { { "qty", 1 } };
 
             Assert.Equal(new[] { "a", "c" }, Names(db.GetTableData(Table, cond, "recid,name")));
@@ -84,10 +91,7 @@ namespace CommonsLib.Tests
         [Fact]
         public void GivenSqlRunsWithParameters()
         {
-            using DBAccess db = NewTable();
-            Insert(db, "a", 1);
-            Insert(db, "b", 2);
-            Insert(db, "c", 1);
+            using DBAccess db = NewTableWithThreeRows();
             string sql = "select name from " + Table + " where qty=" + db.ParamSign + "qty order by recid";
             IDataParameter[] Qty1() => db.CreateCondParam(new Dictionary<string, object> { { "qty", 1 } }).Value;
 
