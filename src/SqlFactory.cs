@@ -133,8 +133,9 @@ namespace CommonsLib.DB
                     strValues = CvtFunc.ToLeftString(strValues, confirmPoint);
                     strValues += ")";
 
-                    // Returns the new identity value through ExecuteScalar in GetValue.
-                    strTextSql = string.Format("{0} \r\n {1} \r\n ;select  @@identity ", strFields, strValues);
+                    // Returns this insert's identity value, not one made by a trigger, through
+                    // ExecuteScalar in GetValue.
+                    strTextSql = string.Format("{0} \r\n {1} \r\n ;select  scope_identity() ", strFields, strValues);
 
                 }
                 else if (logStatus == DBAccess.LogStatus_Update)

@@ -21,7 +21,7 @@ namespace CommonsLib.Tests
         {
             var kv = SqlFactory.CreateParamSql("recid, recstamp,name,\r\n qty,made,price", "t",
                 new object[] { 5, new byte[8], null, 3, DateTime.MinValue, DBNull.Value }, DBAccess.LogStatus_Add, "recid", null);
-            Assert.Equal("insert into t (qty) \r\n values (@qty) \r\n ;select  @@identity ", kv.Key);
+            Assert.Equal("insert into t (qty) \r\n values (@qty) \r\n ;select  scope_identity() ", kv.Key);
             Assert.Equal(new[] { "@qty" }, Names(kv.Value));
         }
 

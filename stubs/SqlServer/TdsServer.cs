@@ -1,6 +1,7 @@
 // A stand-in for SQL Server, for the tests and the example only: it speaks just enough TDS for
 // System.Data.SqlClient on a loopback port and hands every statement to MariaDB through MySql.Data.
-// It runs no SQL of its own. Usage: SqlServerStandIn PORT [MARIADB CONNECTION STRING] (else COMMONS_MYSQL).
+// It runs no SQL of its own; only T-SQL's scope_identity() is handed on as MariaDB's last_insert_id(),
+// which a trigger's inserts leave unchanged too. Usage: SqlServerStandIn PORT [MARIADB CONNECTION STRING] (else COMMONS_MYSQL).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -300,6 +301,7 @@ namespace SqlServerStandIn
         /// </summary>
         private void Execute(BinaryWriter w, string sql, List<Param> ps)
         {
+            sql = sql.Replace("scope_identity()", "last_insert_id()", StringComparison.OrdinalIgnoreCase);
             foreach (Param p in ps.FindAll(p => p.Output))
             {
                 using MySqlCommand set = new MySqlCommand("SET " + p.Name + " = @standin_value", _db, _trans);
