@@ -128,13 +128,13 @@ namespace CommonsLib.DB
                     // comma after "insert into T (", so that text is cut short and the statement
                     // is malformed.
                     string strFields = sb.ToString();
-                    int confirmPoint = strFields.LastIndexOf(',');
-                    strFields = CvtFunc.ToLeftString(strFields, confirmPoint);
+                    int lastCommaIndex = strFields.LastIndexOf(',');
+                    strFields = CvtFunc.ToLeftString(strFields, lastCommaIndex);
                     strFields += ")";
 
                     string strValues = sbValue.ToString();
-                    confirmPoint = strValues.LastIndexOf(',');
-                    strValues = CvtFunc.ToLeftString(strValues, confirmPoint);
+                    lastCommaIndex = strValues.LastIndexOf(',');
+                    strValues = CvtFunc.ToLeftString(strValues, lastCommaIndex);
                     strValues += ")";
 
                     // The extra select returns the new identity value. Callers read it through
@@ -169,8 +169,8 @@ namespace CommonsLib.DB
 
                     strTextSql = sb.ToString();
 
-                    int confirmPoint = strTextSql.LastIndexOf(',');
-                    strTextSql = CvtFunc.ToLeftString(strTextSql, confirmPoint);
+                    int lastCommaIndex = strTextSql.LastIndexOf(',');
+                    strTextSql = CvtFunc.ToLeftString(strTextSql, lastCommaIndex);
 
                     // If no field survived, cutting at the last comma leaves the text before "set"
                     // and the statement is malformed. At least one non-key field must have a

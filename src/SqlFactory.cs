@@ -124,13 +124,13 @@ namespace CommonsLib.DB
                     // If every field was skipped, there is no comma to cut at and the column list
                     // is malformed.
                     string strFields = sb.ToString();
-                    int confirmPoint = strFields.LastIndexOf(',');
-                    strFields = CvtFunc.ToLeftString(strFields, confirmPoint);
+                    int lastCommaIndex = strFields.LastIndexOf(',');
+                    strFields = CvtFunc.ToLeftString(strFields, lastCommaIndex);
                     strFields += ")";
 
                     string strValues = sbValue.ToString();
-                    confirmPoint = strValues.LastIndexOf(',');
-                    strValues = CvtFunc.ToLeftString(strValues, confirmPoint);
+                    lastCommaIndex = strValues.LastIndexOf(',');
+                    strValues = CvtFunc.ToLeftString(strValues, lastCommaIndex);
                     strValues += ")";
 
                     // Returns this insert's identity value, not one made by a trigger, through
@@ -168,8 +168,8 @@ namespace CommonsLib.DB
 
                     strTextSql = sb.ToString();
 
-                    int confirmPoint = strTextSql.LastIndexOf(',');
-                    strTextSql = CvtFunc.ToLeftString(strTextSql, confirmPoint);
+                    int lastCommaIndex = strTextSql.LastIndexOf(',');
+                    strTextSql = CvtFunc.ToLeftString(strTextSql, lastCommaIndex);
 
                     // The trailing "select 1" gives ExecuteScalar a value of "1" when the
                     // statement runs without error.
