@@ -80,18 +80,15 @@ namespace CommonsLib.DB
         /// <returns></returns>
         private DbConnection CreateDbConnection(int serverType, string strConn)
         {
-            DbConnection dbCon = null;
             // Type 1 selects SQL Server. Any other value, not only 2, falls through to MySQL.
             if (serverType == 1)
             {
-                dbCon = SqlFactory.CreateDbConnection(strConn);
+                return SqlFactory.CreateDbConnection(strConn);
             }
             else
             {
-                dbCon = MySqlFactory.CreateDbConnection(strConn);
+                return MySqlFactory.CreateDbConnection(strConn);
             }
-
-            return dbCon;
         }
 
         /// <summary>
@@ -225,8 +222,7 @@ namespace CommonsLib.DB
             }
             // The reader keeps the shared connection busy. It must be closed before another
             // command runs on this DBAccess.
-            DbDataReader dr = dbCommand.ExecuteReader(blnFirstRow ? CommandBehavior.SingleRow : CommandBehavior.SingleResult);
-            return dr;
+            return dbCommand.ExecuteReader(blnFirstRow ? CommandBehavior.SingleRow : CommandBehavior.SingleResult);
         }
 
 
